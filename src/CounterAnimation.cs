@@ -199,13 +199,13 @@ namespace Mivolor
             ApplyPlayback();
         }
 
-        public void Stop(bool resetTrigger = true)
+        public void Stop(bool restorePose = true)
         {
             // Only unwind animation we still own. If vanilla/another mod replaced or
             // re-latched the pose, leave the new state alone.
             if (animator && animator.runtimeAnimatorController == controller)
             {
-                if (resetTrigger && Trigger != null)
+                if (restorePose && Trigger != null)
                     animator.ResetTrigger(Trigger);
                 // The speed is restored only if nothing else has written a different speed since.
                 if (Mathf.Approximately(animator.speed, appliedSpeed))

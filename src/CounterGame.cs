@@ -17,6 +17,13 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
+internal enum CounterKind
+{
+    True,
+    Deflect,
+    Chain,
+}
+
 /// <summary>
 /// Binds every counter option to the BepInEx config and derives combined values such as the chain
 /// cap and ranged reach; the settings window reads and writes these same option objects directly.

@@ -81,7 +81,7 @@ internal sealed class CounterMotion
     /// falls back to the air when ranged and the two centers differ in height by more than .9.
     /// </summary>
     public bool TryStart(Rigidbody body, Player player, Character target, int obstacles, bool ranged,
-        bool passTarget = false)
+        bool melee = false)
     {
         Stop();
         if (!body || !target.GetCollider() || !player.GetCollider())
@@ -92,7 +92,7 @@ internal sealed class CounterMotion
         {
             return ranged && TryAirApproach(body, player, target, obstacles);
         }
-        return TryGroundApproach(body, player, target, obstacles, ranged, passTarget)
+        return TryGroundApproach(body, player, target, obstacles, ranged, melee)
             || ranged && Mathf.Abs(target.GetCenterPoint().y - player.GetCenterPoint().y) > .9f
                 && TryAirApproach(body, player, target, obstacles);
     }
@@ -340,8 +340,8 @@ internal sealed class CounterMotion
     /// straight above or below. With a partner, the partner's own step by the same offset must be
     /// walkable too, and Tick then moves it alongside the player; stepping fixes the speed at 3.2.
     /// </summary>
-    public bool TryShortStep(Player player, Rigidbody body, Vector3 toward, int obstacles, Character? partner = null,
-        Rigidbody? partnerBody = null)
+    public bool TryShortStep(Player player, Rigidbody body, Vector3 toward, int obstacles, Character? target = null,
+        Rigidbody? targetBody = null)
     {
         Stop();
         if (!body || !player.IsOnGround() || !player.GetCollider())
@@ -359,16 +359,16 @@ internal sealed class CounterMotion
         {
             return false;
         }
-        if (partner)
+        if (target)
         {
-            if (!partnerBody || !partner.IsOnGround() || !partner.GetCollider()
-                || !SegmentClear(partner, partnerBody.position, partnerBody.position + move, obstacles))
+            if (!targetBody || !target.IsOnGround() || !target.GetCollider()
+                || !SegmentClear(target, targetBody.position, targetBody.position + move, obstacles))
             {
                 return false;
             }
         }
-        stepPartner = partner;
-        stepPartnerBody = partnerBody;
+        stepPartner = target;
+        stepPartnerBody = targetBody;
         stepping = true;
         return Begin(1);
     }

@@ -32,6 +32,14 @@ internal sealed class CounterOption<T> : ICounterOption where T : struct
 
     public void Reset() => Value = (T)local.DefaultValue!;
 
-    public void SetServerValue(object value) => serverValue = (T)value;
+    public void SetServerValue(object value) => serverValue = (T?)value;
     public static implicit operator CounterOption<T>(ConfigEntry<T> entry) => new(entry);
+}
+
+internal interface ICounterOption
+{
+    object LocalValue { get; }
+    bool Accepts(object value);
+    void Reset();
+    void SetServerValue(object value);
 }
