@@ -308,14 +308,9 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public sealed class LineRenderer : Renderer
+    /// <summary>What line and trail renderers share: widths, colours and the shape of the stroke.</summary>
+    public abstract class StrokeRenderer : Renderer
     {
-        Vector3[] positions = new Vector3[2];
-        public int positionCount { get => positions.Length; set => Array.Resize(ref positions, value); }
-        public void SetPosition(int index, Vector3 p) => positions[index] = p;
-        public Vector3 GetPosition(int index) => positions[index];
-        public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public float startWidth { get; set; } = 1;
         public float endWidth { get; set; } = 1;
         public float widthMultiplier { get; set; } = 1;
@@ -328,22 +323,22 @@ namespace UnityEngine
         public LineAlignment alignment { get; set; }
     }
 
-    public sealed class TrailRenderer : Renderer
+    public sealed class LineRenderer : StrokeRenderer
+    {
+        Vector3[] positions = new Vector3[2];
+        public int positionCount { get => positions.Length; set => Array.Resize(ref positions, value); }
+        public void SetPosition(int index, Vector3 p) => positions[index] = p;
+        public Vector3 GetPosition(int index) => positions[index];
+        public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
+    }
+
+    public sealed class TrailRenderer : StrokeRenderer
     {
         public float time { get; set; } = 5;
-        public float startWidth { get; set; } = 1;
-        public float endWidth { get; set; } = 1;
-        public float widthMultiplier { get; set; } = 1;
-        public AnimationCurve widthCurve { get; set; } = new();
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public float minVertexDistance { get; set; } = .1f;
         public bool emitting { get; set; } = true;
         public bool autodestruct { get; set; }
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public LineAlignment alignment { get; set; }
         public void Clear() { }
     }
 
