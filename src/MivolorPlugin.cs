@@ -278,7 +278,7 @@ public sealed class MivolorPlugin : BepInEx.BaseUnityPlugin {
         stagger.Clear();
         if (meleeOriginOverride) Destroy(meleeOriginOverride.gameObject);
         meleeOriginOverride = null;
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(Id);
         harmony = null;
     }
 
@@ -547,6 +547,36 @@ public sealed class MivolorPlugin : BepInEx.BaseUnityPlugin {
         suppressHeldAttack = false;
         consumedAttackFrame = -1;
         ClearStrike();
+    }
+
+    /// <summary>
+    /// Prefix on the local player's controls. A press TryDirect already took this frame is
+    /// swallowed; a press during the starter's swing is buffered as a Chain follow-up, and one in
+    /// the Deflect window while block recovery still holds the player as a Deflect follow-up. Any
+    /// other press, or an armed True window, goes to HandleAttack with the button that pressed or
+    /// armed it.
+    /// </summary>
+    private static void InterceptAttack(Player __instance, ref bool attack, ref bool attackHold, ref bool secondaryAttack, ref bool secondaryAttackHold) {
+        if (plugin is not { } p || __instance != Player.m_localPlayer || !p.Ready(__instance) || !p.takeInput(__instance)) return;
+        if (p.consumedAttackFrame == Time.frameCount) {
+            attack = attackHold = secondaryAttack = secondaryAttackHold = false;
+            return;
+        }
+        bool pressed = attack || secondaryAttack;
+        bool secondary = !attack && secondaryAttack;
+        // Only the first call of a frame carries a new press.
+        bool newEdge = pressed && p.lastAttackFrame != Time.frameCount;
+        if (pressed) p.lastAttackFrame = Time.frameCount;
+        if (pressed && (p.counterAnimation.Owns(__instance)
+                ? p.state.TryBufferChain(Now, p.profile.ChainMs.Value / 1000d, p.profile.ChainCap)
+                : !p.CanCounter(__instance, cancelBlockRecovery: true) && p.state.TryBufferDeflect(Now, p.profile.DeflectMs.Value / 1000d))) {
+            p.bufferedSecondary = secondary;
+            attack = attackHold = secondaryAttack = secondaryAttackHold = false;
+            return;
+        }
+        if (p.pendingAttack ? p.pendingSecondary : secondary)
+            p.HandleAttack(__instance, ref secondaryAttack, ref secondaryAttackHold, true, newEdge);
+        else p.HandleAttack(__instance, ref attack, ref attackHold, false, newEdge);
     }
 
     // Attack edge is preserved until geometry or the buffer grants the one follow-up.

@@ -92,7 +92,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public T? GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
-        public T? GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
+        public T? GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             components.OfType<T>().Concat(transform.children.Where(c => includeInactive || c.gameObject.activeSelf)
                 .SelectMany(c => c.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
@@ -111,7 +111,7 @@ namespace UnityEngine
         public string tag => gameObject.tag;
         public T? GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T? GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
+        public T? GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T? GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     }
