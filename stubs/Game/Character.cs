@@ -75,7 +75,12 @@ public class Character : MonoBehaviour
     void RPC_Damage(long sender, HitData hit)
     {
         if (m_dead || hit.m_dodgeable && IsDodgeInvincible()) return;
-        if (this is Humanoid humanoid && humanoid.IsBlocking() && humanoid.BlockAttack(hit, hit.GetAttacker())) return;
+        // A blocked hit only pushes back, a little.
+        if (this is Humanoid humanoid && humanoid.IsBlocking() && humanoid.BlockAttack(hit, hit.GetAttacker()))
+        {
+            m_pushForce += hit.m_dir * (hit.m_pushForce * .1f);
+            return;
+        }
         // A hit on a staggering character is critical: double damage and the critical effect.
         if (IsStaggering())
         {
@@ -127,7 +132,7 @@ public class Character : MonoBehaviour
         var velocity = m_moveDir * 4 + m_pushForce;
         velocity.y = m_body.linearVelocity.y;
         m_body.linearVelocity = velocity;
-        m_pushForce = Vector3.MoveTowards(m_pushForce, Vector3.zero, 10 * dt);
+        m_pushForce = Vector3.Lerp(m_pushForce, Vector3.zero, 8 * dt);
     }
 
     /// <summary>The physics step: a pending MovePosition, else velocity and gravity.</summary>
@@ -190,7 +195,7 @@ public class Humanoid : Character
 
     /// <summary>
     /// A block within a quarter second of raising the shield is perfect: the attacker is staggered
-    /// and the perfect-block effect plays. Every block pushes back and holds a short recovery.
+    /// and the perfect-block effect plays. Every block holds a short recovery.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool BlockAttack(HitData hit, Character attacker)
@@ -202,7 +207,6 @@ public class Humanoid : Character
             m_perfectBlockEffect.Create(hit.m_point, Quaternion.identity, transform, 1, -1, GetZDOID());
             if (attacker) attacker.Stagger(-hit.m_dir);
         }
-        m_pushForce += hit.m_dir * (hit.m_pushForce * .5f);
         m_zanim.SetTrigger("blockhit");
         return true;
     }
@@ -290,8 +294,9 @@ public class Player : Humanoid
             m_zanim.SetTrigger("dodge");
             m_dodgeEffects.Create(transform.position, transform.rotation, transform, 1, -1, GetZDOID());
         }
-        if (!m_blocking && attack) StartAttack(null, false);
-        else if (!m_blocking && secondaryAttack) StartAttack(null, true);
+        // Holding the button keeps on attacking.
+        if (!m_blocking && (attack || attackHold)) StartAttack(null, false);
+        else if (!m_blocking && (secondaryAttack || secondaryAttackHold)) StartAttack(null, true);
     }
 }
 
