@@ -40,7 +40,9 @@ while ((line = Console.ReadLine()) != null)
     line = line.Split('#')[0].Trim();
     if (line.Length == 0) continue;
     var word = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-    var rest = line.Substring(word[0].Length).Trim();
+    // Labels with spaces are quoted: click Reset "True damage", set "True damage" 6.
+    var quoted = System.Text.RegularExpressions.Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Skip(1)
+        .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
     switch (word[0])
     {
         case "weapon":
@@ -83,18 +85,16 @@ while ((line = Console.ReadLine()) != null)
             var effects = Object.FindObjectsOfType<Transform>().Select(t => t.gameObject)
                 .Where(o => o.activeInHierarchy && (o.name.EndsWith("(Clone)") || o.name.StartsWith("Mivolor"))).Select(o => o.name).Distinct();
             Console.WriteLine($"> effects: {string.Join(", ", effects)}");
+            Console.WriteLine($"> cursor {Cursor.lockState} visible {Cursor.visible}");
             break;
         case "window":
             foreach (var control in GUI.Drawn) Console.WriteLine($"> {control}");
             break;
         case "click":
-            var parts = rest.Split(" after ");
-            Console.WriteLine(GUI.Click(parts[0], parts.Length > 1 ? parts[1] : null) ? $"> clicked {rest}" : $"> no enabled {rest}");
+            Console.WriteLine(GUI.Click(quoted[0], quoted.Length > 1 ? quoted[1] : null) ? $"> clicked {string.Join(" after ", quoted)}" : $"> no enabled {quoted[0]}");
             break;
         case "set":
-            var split = rest.LastIndexOf(' ');
-            var label = rest.Substring(0, split);
-            Console.WriteLine(GUI.Set(label, float.Parse(rest.Substring(split + 1), CultureInfo.InvariantCulture)) ? $"> set {rest}" : $"> no enabled slider {label}");
+            Console.WriteLine(GUI.Set(quoted[0], float.Parse(quoted[1], CultureInfo.InvariantCulture)) ? $"> set {quoted[0]} to {quoted[1]}" : $"> no enabled slider {quoted[0]}");
             break;
         case "quit":
             Object.Destroy(plugin);
