@@ -17,7 +17,7 @@ namespace UnityEngine
         readonly int id = ++nextId;
         internal bool destroyed;
 
-        public string name { get; set; } = "";
+        public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
 
@@ -108,6 +108,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; } = null!;
         public Transform transform => gameObject.transform;
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
         public string tag => gameObject.tag;
         public T? GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();

@@ -77,7 +77,7 @@ public static class Prefabs
         gameObject.AddComponent<Rigidbody>();
         gameObject.AddComponent<Animator>().runtimeAnimatorController = Controller();
         foreach (var type in new[] { typeof(ZSyncAnimation), typeof(CharacterAnimEvent), typeof(VisEquipment) }) gameObject.AddComponent(type);
-        if (hostile) { gameObject.AddComponent<BaseAI>(); gameObject.AddComponent<CharacterDrop>(); }
+        if (hostile) gameObject.AddComponent<BaseAI>();
         var hand = new GameObject("RightHand").transform;
         hand.SetParent(gameObject.transform);
         hand.localPosition = new Vector3(.35f, 1.2f, .3f);
@@ -90,6 +90,7 @@ public static class Prefabs
         var character = gameObject.AddComponent<T>();
         character.m_name = name;
         character.m_health = health;
+        if (hostile) gameObject.AddComponent<CharacterDrop>();
         return character;
     }
 
