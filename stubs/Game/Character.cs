@@ -119,9 +119,11 @@ public class Character : MonoBehaviour
         var delta = target.transform.position - transform.position;
         delta.y = 0;
         if (delta.sqrMagnitude < .01f) return 0;
-        var before = transform.rotation;
-        transform.rotation = Quaternion.RotateTowards(before, Quaternion.LookRotation(delta), turnSpeed * dt);
-        return Quaternion.Angle(before, transform.rotation);
+        // Turns about the vertical axis only, the shorter way round.
+        float yaw = transform.eulerAngles.y;
+        float turn = Mathf.Clamp(((Mathf.Atan2(delta.x, delta.z) * Mathf.Rad2Deg - yaw) % 360 + 540) % 360 - 180, -turnSpeed * dt, turnSpeed * dt);
+        transform.rotation = Quaternion.Euler(0, yaw + turn, 0);
+        return Mathf.Abs(turn);
     }
 
     /// <summary>Moves by the move direction and the decaying push; gravity down to the ground.</summary>
