@@ -331,11 +331,11 @@ public class ZSyncAnimation : MonoBehaviour
     void SyncParameters(float dt, bool force) { }
 }
 
-/// <summary>Receives animation events; holds the hit pause that freezes the animator.</summary>
+/// <summary>Receives animation events; holds the hit pause that freezes the animator, then restores its speed.</summary>
 public class CharacterAnimEvent : MonoBehaviour
 {
     Animator m_animator;
-    float m_pauseTimer;
+    float m_pauseTimer, m_pauseSpeed = 1;
     void Awake() => m_animator = GetComponent<Animator>();
     void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -345,6 +345,7 @@ public class CharacterAnimEvent : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FreezeFrame(float delay)
     {
+        if (m_pauseTimer <= 0) m_pauseSpeed = m_animator.speed;
         m_pauseTimer = delay;
         m_animator.speed = .0001f;
     }
@@ -352,7 +353,7 @@ public class CharacterAnimEvent : MonoBehaviour
     {
         if (m_pauseTimer <= 0) return;
         m_pauseTimer -= dt;
-        if (m_pauseTimer <= 0) m_animator.speed = 1;
+        if (m_pauseTimer <= 0) Speed(m_pauseSpeed);
     }
 }
 

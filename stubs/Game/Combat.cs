@@ -109,7 +109,10 @@ public class Attack
             hitAny = true;
             if (!m_multiHit) break;
         }
-        if (hitAny && m_character is Player player) player.RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
+        if (!hitAny) return;
+        // A landed swing pauses the attacker's animation for a moment.
+        m_character.GetComponent<CharacterAnimEvent>().FreezeFrame(.15f);
+        if (m_character is Player player) player.RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
     }
 
     HitData MakeHit(Character target, Vector3 point, Vector3 direction)
