@@ -155,9 +155,10 @@ namespace Mivolor
         public void BeforeNativeFreeze(Animator source)
         {
             // A native hit-pause intentionally supersedes our follow-through hold.
-            // Release our temporary zero first so the native Prefix captures the
-            // counter's timing speed and restores it afterwards.
-            if (source && source == animator && !holdingImpact &&
+            // Release our temporary zero, or the multiplied speed, first so the native Prefix
+            // captures the counter's base speed and restores it afterwards; RefreshPlayback
+            // adopts the restored speed as the base and applies the multiplier once.
+            if (source && source == animator &&
                 Mathf.Approximately(source.speed, appliedSpeed))
                 source.speed = normalSpeed;
         }

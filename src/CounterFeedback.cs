@@ -185,9 +185,9 @@ namespace Mivolor
                 side = Vector3.ProjectOnPlane(Vector3.up, direction);
             side.Normalize();
             Vector3 normal = Vector3.Cross(direction, side);
-            // The streak is placed around the hit point, shifted by the side vector and the unit
-            // normal.
-            Vector3 strike = hitPoint + side * 0.15f + normal;
+            // The streak is placed around the hit point, shifted 15 cm along the side vector and
+            // 4 cm along the normal.
+            Vector3 strike = hitPoint + side * 0.15f + normal * 0.04f;
 
             // A one-point arc cannot be held over multiple frames. Preserve the
             // directional forward/behind streak without persistent renderer state.

@@ -139,12 +139,12 @@ internal sealed class CounterProfile
         config.SaveOnConfigSet = false;
         try
         {
-            config.Remove(config.Bind("General", "HostedCoop", false, null).Definition);
-            config.Remove(config.Bind("General", "GuestCoop", false, null).Definition);
-            config.Remove(config.Bind("Effects", "HitHoldMs", 300, null).Definition);
-            config.Remove(config.Bind("Combat", "DoubleChainLoot", false, null).Definition);
+            config.Remove(config.Bind("General", "HostedCoop", false, (ConfigDescription)null).Definition);
+            config.Remove(config.Bind("General", "GuestCoop", false, (ConfigDescription)null).Definition);
+            config.Remove(config.Bind("Effects", "HitHoldMs", 300, (ConfigDescription)null).Definition);
+            config.Remove(config.Bind("Combat", "DoubleChainLoot", false, (ConfigDescription)null).Definition);
             foreach (var key in new[] { "FlashArcSize", "FlashArcAlong", "FlashArcAcross", "FlashArcDepth" })
-                config.Remove(config.Bind("Effects", key, 0f, null).Definition);
+                config.Remove(config.Bind("Effects", key, 0f, (ConfigDescription)null).Definition);
             if (save) config.Save();
         }
         finally

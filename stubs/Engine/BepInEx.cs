@@ -93,8 +93,6 @@ namespace BepInEx.Configuration
         public string Description { get; } = description ?? "";
         public AcceptableValueBase? AcceptableValues { get; } = acceptableValues;
         public object[] Tags { get; } = tags;
-        // Lets a plain text description, or none (null), bind through the one Bind overload below.
-        public static implicit operator ConfigDescription(string description) => new(description);
     }
 
     public abstract class ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type type, object defaultValue, ConfigDescription? description)
@@ -165,6 +163,9 @@ namespace BepInEx.Configuration
                 else orphans[definition] = text;
             }
         }
+
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
+            Bind(section, key, defaultValue, new ConfigDescription(description));
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription? description = null)
         {

@@ -88,4 +88,22 @@ public class AnimationTests
         animation.Stop(restorePose: false);
         Assert.Equal(.5f, animator.speed);
     }
+
+    [Fact]
+    public void ANativeHitPauseDuringTheImpactHoldRestoresTheBaseSpeedNotZero()
+    {
+        using var world = new World();
+        var player = world.Player;
+        var animator = player.GetComponent<Animator>();
+        var animation = new CounterAnimation();
+        Assert.True(animation.Play(player, null, animator, player.GetComponent<ZSyncAnimation>(), Prefabs.Weapon("sword").m_shared.m_attack, true, 3.5f));
+        animation.HoldImpact();
+        Assert.Equal(0, animator.speed);
+        animation.BeforeNativeFreeze(animator);
+        player.GetComponent<CharacterAnimEvent>().FreezeFrame(.05f);
+        world.Wait(100);
+        Assert.Equal(1, animator.speed);
+        animation.ReleaseImpact();
+        Assert.Equal(3.5f, animator.speed);
+    }
 }

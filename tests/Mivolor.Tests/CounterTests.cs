@@ -40,6 +40,19 @@ public class CounterTests
     }
 
     [Fact]
+    public void ImpactFlashStreakRunsThroughTheHitPoint()
+    {
+        using var world = new World();
+        var player = world.Player;
+        var feedback = new CounterFeedback();
+        feedback.BeginSwing(null, player.transform, player, false, 0);
+        var hit = player.GetCenterPoint() + player.transform.forward * 1.5f;
+        feedback.Flash(player, Attack.AttackType.Horizontal, true, 1.5f, false, hit, 0xFFFFFF);
+        var streak = Object.FindObjectsOfType<LineRenderer>().Single(line => line.name == "Weapon arc");
+        Assert.True(Vector3.Distance((streak.GetPosition(0) + streak.GetPosition(1)) / 2, hit) < .2f);
+    }
+
+    [Fact]
     public void RangedTrueCounterDropsTheArrowAndDashesToTheArcher()
     {
         using var world = new World(Debug);
