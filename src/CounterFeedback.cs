@@ -156,13 +156,13 @@ namespace Mivolor
 
         private void SetFlashPath(Player player, Attack.AttackType attackType, Vector3 hitPoint)
         {
-            int startIndex = swingCount - 1;
-            Vector3 end = startIndex >= 0 ? swingPath[startIndex] : FindStrikeCenter();
-            int firstSample = startIndex;
+            int lastSample = swingCount - 1;
+            Vector3 end = lastSample >= 0 ? swingPath[lastSample] : FindStrikeCenter();
+            int firstSample = lastSample;
             float pathLength = 0f;
             // Walks back from the newest sample while samples are within 110 ms of it, stopping at
             // a single jump over 0.85 or a total path over 1.8.
-            while (firstSample > 0 && (swingTimes[startIndex] - swingTimes[firstSample - 1]) <= 0.110)
+            while (firstSample > 0 && (swingTimes[lastSample] - swingTimes[firstSample - 1]) <= 0.110)
             {
                 float segment = Vector3.Distance(swingPath[firstSample], swingPath[firstSample - 1]);
                 if (segment > 0.85f || pathLength + segment > 1.8f)
@@ -172,8 +172,8 @@ namespace Mivolor
             }
             // With at least two usable samples the arc direction is the last segment; otherwise it
             // is down for overheads or the player's right for other attacks.
-            Vector3 direction = firstSample < startIndex
-                ? (end - swingPath[startIndex - 1]).normalized
+            Vector3 direction = firstSample < lastSample
+                ? (end - swingPath[lastSample - 1]).normalized
                 : attackType == Attack.AttackType.Overhead
                     ? Vector3.down : player.transform.right;
             // The side vector is the offset from the player's center perpendicular to the
@@ -191,7 +191,7 @@ namespace Mivolor
 
             // A one-point arc cannot be held over multiple frames. Preserve the
             // directional forward/behind streak without persistent renderer state.
-            if (firstSample >= startIndex)
+            if (firstSample >= lastSample)
             {
                 streak.positionCount = 2;
                 streak.SetPosition(0, strike - direction * 1.68f);
@@ -211,10 +211,10 @@ namespace Mivolor
             int leadCount = lead > 0.01f ? 1 : 0;
             // The count is one position per used sample, plus the extended end point, plus an
             // optional lead point.
-            streak.positionCount = (startIndex - firstSample) + 2 + leadCount;
+            streak.positionCount = (lastSample - firstSample) + 2 + leadCount;
             if (leadCount == 1)
                 streak.SetPosition(0, flashStart - frameDirection * lead);
-            for (int sample = firstSample; sample <= startIndex; sample++)
+            for (int sample = firstSample; sample <= lastSample; sample++)
                 streak.SetPosition(sample - firstSample + leadCount,
                     strike + (swingPath[sample] - center) * 4f);
             streak.SetPosition(streak.positionCount - 1, flashEnd);
@@ -320,7 +320,7 @@ namespace Mivolor
             // Picks the weapon mesh whose bounds center lies farthest from the hand and treats it
             // as the blade; with no meshes, it uses the hand or a point to the right of the
             // player's center.
-            float nearest = -1f;
+            float farthest = -1f;
             Vector3 fallback = strikingHand ? strikingHand.position : actor.GetCenterPoint() + actor.transform.right * 0.35f;
             Vector3 best = fallback;
             foreach (MeshFilter filter in bladeMeshes)
@@ -330,9 +330,9 @@ namespace Mivolor
                 Bounds bounds = filter.sharedMesh.bounds;
                 Vector3 world = filter.transform.TransformPoint(bounds.center);
                 float distance = (world - fallback).sqrMagnitude;
-                if (distance <= nearest)
+                if (distance <= farthest)
                     continue;
-                nearest = distance;
+                farthest = distance;
                 best = world;
             }
             return best;
