@@ -252,8 +252,8 @@ internal sealed class CounterSettings
     public void Poll(bool inWorld)
     {
         if (!inWorld) { Close(); return; }
-        var k = Keyboard.current;
-        if (k is null || !k.f8Key.wasPressedThisFrame) return;
+        var keyboard = Keyboard.current;
+        if (keyboard is null || !keyboard.f8Key.wasPressedThisFrame) return;
         if (Open) Close();
         else
         {

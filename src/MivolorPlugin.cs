@@ -372,9 +372,9 @@ public sealed class MivolorPlugin : BepInEx.BaseUnityPlugin {
     /// still the recorded block push, and forgets that push so it is not matched again.
     /// </summary>
     private void CancelBlockRecovery(Player player) {
-        var wrapper = playerAnimator(player).GetComponent<CharacterAnimEvent>();
-        if (!wrapper) wrapper = player.GetComponentInChildren<CharacterAnimEvent>();
-        if (wrapper) updateFreezeFrame(wrapper, float.MaxValue);
+        var animEvent = playerAnimator(player).GetComponent<CharacterAnimEvent>();
+        if (!animEvent) animEvent = player.GetComponentInChildren<CharacterAnimEvent>();
+        if (animEvent) updateFreezeFrame(animEvent, float.MaxValue);
         if (IsBlockPush(player)) pushForce(player) = Vector3.zero;
         deflectBlockPush = Vector3.zero;
         // A local weapon swing continues running in its animator state while
@@ -744,9 +744,9 @@ public sealed class MivolorPlugin : BepInEx.BaseUnityPlugin {
             if (speed <= 0) continue;
             foreach (var clip in animator.GetCurrentAnimatorClipInfo(layer)) {
                 if (!clip.clip || clip.weight < 0.2f) continue;
-                foreach (var native in clip.clip.events) {
-                    if (native.functionName is not ("Hit" or "OnAttackTrigger")) continue;
-                    float remaining = (native.time - state.normalizedTime * clip.clip.length) / speed;
+                foreach (var clipEvent in clip.clip.events) {
+                    if (clipEvent.functionName is not ("Hit" or "OnAttackTrigger")) continue;
+                    float remaining = (clipEvent.time - state.normalizedTime * clip.clip.length) / speed;
                     if (remaining >= 0) best = Mathf.Min(best, remaining);
                 }
             }
@@ -822,7 +822,7 @@ public sealed class MivolorPlugin : BepInEx.BaseUnityPlugin {
         // and close it with one short step, while a repeat target must already be in weapon range.
         // Both need a clear line.
         if (closeCounter) {
-            if (!Geometry(player, target, attack.m_attackRange + (repeatTarget ? 0f : 0.32f), out _)) return false;
+            if (!Geometry(player, target, attack.m_attackRange + (repeatTarget ? 0f : CounterMotion.ShortStepDistance), out _)) return false;
             // Close strikes replace any flight with at most a short step.
             motion.Stop();
             moved = !repeatTarget && motion.TryShortStep(
@@ -1020,8 +1020,7 @@ public sealed class MivolorPlugin : BepInEx.BaseUnityPlugin {
             return;
         }
         FaceTarget(player, target);
-        var sourceAttack = strike.Attack;
-        var attack = sourceAttack.Clone();
+        var attack = strike.Attack.Clone();
         attackComboIndex(attack) = strike.ComboIndex;
         attackCharacter(attack) = player;
         attackWeapon(attack) = weapon;
@@ -1073,7 +1072,7 @@ public sealed class MivolorPlugin : BepInEx.BaseUnityPlugin {
             if (strike.RepeatTarget) {
                 // A single step preserves adjacency for the following repeat
                 // without forcing flight across an already reachable target.
-                bool stillHostile = !!target && !target.IsDead() && target.GetHealth() > 0;
+                bool stillHostile = target && !target.IsDead() && target.GetHealth() > 0;
                 motion.TryShortStep(player, body(player), damagePoint,
                     obstructionMask,
                     target: stillHostile ? target : null,
