@@ -531,28 +531,26 @@ internal sealed class CounterMotion
         }
         if (stepPartnerBody is not null)
         {
-            Character? character = stepPartner;
-            Rigidbody? partnerBody = stepPartnerBody;
-            if (!character || !partnerBody || !character.IsOwner() || character.IsDead()
-                || !character.IsOnGround() || !character.GetCollider())
+            if (!stepPartner || !stepPartnerBody || !stepPartner.IsOwner() || stepPartner.IsDead()
+                || !stepPartner.IsOnGround() || !stepPartner.GetCollider())
             {
                 Stop();
                 return;
             }
             // The partner moves by the same offset; here any sweep hit stops both, and the partner
             // is set onto its probed floor.
-            Vector3 partner = partnerBody.position + change;
-            if (!WalkSegment(character, partnerBody.position, partner, obstacles, out float floor,
+            Vector3 partner = stepPartnerBody.position + change;
+            if (!WalkSegment(stepPartner, stepPartnerBody.position, partner, obstacles, out float floor,
                 	out _)
-                || change.sqrMagnitude > .0001f && partnerBody.SweepTest(
-                    change.normalized, out RaycastHit partnerHit, change.magnitude,
+                || change.sqrMagnitude > .0001f && stepPartnerBody.SweepTest(
+                    change.normalized, out _, change.magnitude,
                     QueryTriggerInteraction.Ignore))
             {
                 Stop();
                 return;
             }
             partner.y = floor;
-            partnerBody.MovePosition(partner);
+            stepPartnerBody.MovePosition(partner);
         }
         next.y = height;
         // With zero velocity, only MovePosition moves the airborne body.
@@ -597,7 +595,6 @@ internal sealed class CounterMotion
     private static bool WalkSegment(Character player, Vector3 from, Vector3 to, int obstacles,
         out float floor, out Vector3 blocked)
     {
-        floor = from.y;
         blocked = from;
         if (!FindFloor(from, obstacles, out floor))
         {
